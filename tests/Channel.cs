@@ -66,7 +66,7 @@ public sealed class Channel : IDisposable
         return serializer.Deserialize<Engine.Manifest>(Encoding.UTF8.GetString(Convert.FromBase64String(envelope.payload)));
     }
 
-    /// <summary>Runs a copy of Updater.exe from FOLDER, as Setup installs it, and gives its exit code.</summary>
+    /// <summary>Starts a copy of Updater.exe from folder, as Setup installs it there.</summary>
     internal static Process Start(string folder, string arguments)
     {
         string exe = Path.Combine(folder, "Updater.exe");
@@ -74,6 +74,7 @@ public sealed class Channel : IDisposable
         return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false });
     }
 
+    /// <summary>Runs Updater.exe from folder to its end and gives its exit code.</summary>
     internal static int Run(string folder, string arguments)
     {
         using (var process = Start(folder, arguments))

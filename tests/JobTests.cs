@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
