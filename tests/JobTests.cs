@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 /// <summary>One test a job, through the programs' own code.</summary>
@@ -88,7 +89,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void SetupCarriesTheBuiltUpdater()
+    public void SetupCarriesTheBuiltUpdaterAndCancelCloses()
     {
         var setup = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"));
         using (var resource = setup.GetManifestResourceStream("Updater"))
@@ -97,5 +98,11 @@ public sealed class JobTests
             resource.CopyTo(bytes);
             Assert.Equal(File.ReadAllBytes(typeof(Engine).Assembly.Location), bytes.ToArray());
         }
+        // Setup runs as the main form, not a modal dialog, so Cancel and Escape must close it themselves.
+        var form = (Form)Activator.CreateInstance(setup.GetType("Setup"), true);
+        form.Show();
+        ((Button)form.CancelButton).PerformClick();
+        Application.DoEvents();
+        Assert.True(form.IsDisposed);
     }
 }

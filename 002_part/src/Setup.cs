@@ -121,6 +121,7 @@ internal sealed class Setup : Form
         install.Click += (sender, e) => Install();
         Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
         cancel.SetBounds(386, 104, 98, 33);
+        cancel.Click += (sender, e) => Close();
         AcceptButton = install;
         CancelButton = cancel;
         Controls.AddRange(new Control[] { label, directory, browse, install, cancel });
