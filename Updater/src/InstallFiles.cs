@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 static class InstallFiles {
     internal static void CheckPath(string path){

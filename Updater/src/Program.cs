@@ -1,11 +1,9 @@
 using Microsoft.Win32;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -71,7 +69,7 @@ internal sealed class Updater : Form
     {
         // Forces TLS 1.2 for every download before any engine is created. .NET Framework 4.5 does
         // not enable it by default.
-        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         // The headless modes exit before visual styles or the single-instance mutex are touched.
         // Their only outputs are verification.txt and the exit code.
         if ((args.Length == 1 && args[0] == "--verify-channel") || (args.Length == 2 && args[0] == "--verify-install-path"))
@@ -278,7 +276,7 @@ internal sealed class Updater : Form
         };
     }
 
-    private static void DrawAt(System.Drawing.Graphics graphics, Control control, Action<System.Drawing.Graphics> paint)
+    private static void DrawAt(Graphics graphics, Control control, Action<Graphics> paint)
     {
         System.Drawing.Drawing2D.GraphicsState state = graphics.Save();
         graphics.TranslateTransform(control.Left, control.Top);
