@@ -52,7 +52,7 @@ sealed class LauncherArtwork:Control{
 			graphics.DrawImage(scene,target,1108,600,54,24,GraphicsUnit.Pixel);
 			using(Font font=new Font("Georgia",Math.Max(8,20*scale),GraphicsUnit.Pixel))
 			using(StringFormat center=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center})
-				graphics.DrawString(((int)plate.Item2/10).ToString()+"%",font,Brushes.Ivory,target,center);
+				graphics.DrawString((plate.Item2/10).ToString()+"%",font,Brushes.Ivory,target,center);
 		}
 	}
 	internal void DrawButtonCaption(Graphics graphics,Rectangle button,Rectangle caption){
@@ -136,7 +136,7 @@ sealed class DownloadMeter:Control{
 		using(Font font=new Font(SystemFonts.CaptionFont.FontFamily,Math.Max(7,Height*.75f),GraphicsUnit.Pixel))
 		using(SolidBrush text=new SolidBrush(LightTrack?LauncherArtwork.Ink:Color.White))
 		using(StringFormat center=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center}){
-			g.DrawString(((int)value/10).ToString()+"%",font,text,ClientRectangle,center);
+			g.DrawString((value/10).ToString()+"%",font,text,ClientRectangle,center);
 		}
 	}
 
