@@ -40,9 +40,9 @@ sealed class LauncherArtwork:Control{
 		graphics.DrawImage(scene,new Rectangle(-child.Left,-child.Top,Width,Height));
 	}
 	internal Color ButtonTextColor{get{return darkButtonText?Ink:Cream;}}
-	internal void DrawProgressCaption(Graphics graphics,Rectangle current,Rectangle overall,int first,int second){
+	internal void DrawProgressCaption(Graphics graphics,Rectangle current,Rectangle overall,int currentValue,int overallValue){
 		float scale=Width/1536f;
-		foreach(var plate in new[]{Tuple.Create(current,first),Tuple.Create(overall,second)}){
+		foreach(var plate in new[]{Tuple.Create(current,currentValue),Tuple.Create(overall,overallValue)}){
 			Rectangle bounds=plate.Item1;
 			// Positions scale from a 1536-pixel-wide layout: at width 768 the scale is 0.5, so the
 			// plate sits 5 pixels right of the bar and is 27 by 16 pixels.
