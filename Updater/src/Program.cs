@@ -187,7 +187,6 @@ internal sealed class Updater : Form
         MaximizeBox = false;
 
         artwork.Dock = DockStyle.Fill;
-        if (theme != 2) status.ForeColor = Color.Wheat;
         status.BackColor = Color.Transparent;
         status.ForeColor = theme == 2 ? LauncherArtwork.Ink : Color.Wheat;
         status.Font = new Font("Segoe UI", 8f);
@@ -302,8 +301,7 @@ internal sealed class Updater : Form
 
     private static void OpenFromDesktop(string target, string directory)
     {
-        string shell = "9BA05972-F6A8-11CF-A442-00A0C90A8F39";
-        dynamic windows = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(shell)));
+        dynamic windows = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39")));
         int window;
         dynamic desktop = windows.FindWindowSW(0, 0, 8, out window, 1);
         if (desktop == null) throw new IOException("Windows Desktop is unavailable. Open the game from the desktop shortcut.");
@@ -385,17 +383,16 @@ internal sealed class Updater : Form
         // The shortcut is saved under a unique temporary name and then swapped into place, so an
         // existing Lineage.lnk is replaced in one step.
         string temporary = Path.Combine(commonDesktop, "Lineage-" + Guid.NewGuid().ToString("N") + ".lnk");
-        Type type = Type.GetTypeFromProgID("WScript.Shell", true);
-        object shell = Activator.CreateInstance(type);
-        object link = null;
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
+        dynamic link = null;
         try
         {
-            dynamic item = ((dynamic)shell).CreateShortcut(temporary); link = item;
-            item.TargetPath = Application.ExecutablePath;
-            item.WorkingDirectory = root;
-            item.IconLocation = icon + ",0";
-            item.Description = "Lineage II Chronicle 4";
-            item.Save();
+            link = shell.CreateShortcut(temporary);
+            link.TargetPath = Application.ExecutablePath;
+            link.WorkingDirectory = root;
+            link.IconLocation = icon + ",0";
+            link.Description = "Lineage II Chronicle 4";
+            link.Save();
             if (File.Exists(shortcut)) File.Replace(temporary, shortcut, null);
             else File.Move(temporary, shortcut);
         }
